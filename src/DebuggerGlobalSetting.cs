@@ -24,6 +24,11 @@ public class DebuggerGlobalSetting : ScriptableObject {
     [Min(1000f)]
     public int UnreliablePort                       = 5013;
 
+    /// <summary>
+    /// Where the headset's discovery beacons go; runs on one machine use 127.255.255.255.
+    /// </summary>
+    public string DiscoveryBroadcastAddress         = "255.255.255.255";
+
     [Min(3)]
     public int      ConnectionTimeout               = 10;
 

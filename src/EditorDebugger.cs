@@ -162,7 +162,12 @@ namespace RhinoXDebugger {
         }
 
         public void Disconnect() {
-
+            TiNet.Instance.Disconnect();
+            connectionState = ConnectionState.Disconnected;
+            for (int i = 0; i < peerNodes.Count; i++) {
+                peerNodes[i].isConnected = false;
+            }
+            currentConnectNode = null;
         }
 
         public async Task ConnectsTo(int PeerNodeIndex) {
@@ -250,6 +255,9 @@ namespace RhinoXDebugger {
                 if ((DateTime.Now - node.lastPingtime).TotalSeconds >= kDropNodeTimeout) {
                     peerNodes.RemoveAt(i);
                 }
+            }
+            if (connectionState == ConnectionState.Connected) {
+                SubmitGroundPlaneProperty();
             }
         }
         void OnDestroy() {

@@ -79,7 +79,7 @@ namespace RhinoXDebugger
             this.serializationLength = offset;
         }
 
-        public void Deserialize(List<byte> FrameDataBuffer, out int frameIndex, out int width, out int height, Texture2D leftEyeTex, Texture2D rightEyeTex)
+        public void Deserialize(IReadOnlyList<byte> FrameDataBuffer, out int frameIndex, out int width, out int height, Texture2D leftEyeTex, Texture2D rightEyeTex)
         {
             var offset = 0;
             frameIndex = PEUtils.ReadInt(FrameDataBuffer, offset);

@@ -6,7 +6,6 @@ using System.IO;
 using System.Reflection;
 using Ximmerse.RhinoX;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 namespace RhinoXDebugger {
 
     /// <summary>
@@ -38,6 +37,20 @@ namespace RhinoXDebugger {
         public Ximmerse.RhinoX.RXController RightController;
 
         List<GroundPlane> staticGroundPlaneList;
+
+        /// <summary>
+        /// On the device the proxy starts itself once the scene has loaded, with the scene's controllers.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void CreateOnDevice()
+        {
+            if (Application.isEditor) return;
+            var proxyGo = new GameObject("RhinoX Debugger Proxy");
+            DontDestroyOnLoad(proxyGo);
+            var proxy = proxyGo.AddComponent<RhinoXDebuggerProxy>();
+            proxy.LeftController = RXController.GetController(ControllerIndex.LeftController);
+            proxy.RightController = RXController.GetController(ControllerIndex.RightController);
+        }
 
         private void Awake()
         {
@@ -103,6 +116,7 @@ namespace RhinoXDebugger {
                 networkManager.PortBroadcast = setting.DiscoveryBroadcastPort;
                 networkManager.PortUnreliable = setting.UnreliablePort;
                 networkManager.PortReliable = setting.ReliablePort;
+                networkManager.BroadcastAddress = setting.DiscoveryBroadcastAddress;
 
                 networkManager.DetachNetworkOnAppPaused = false;
 
@@ -256,8 +270,8 @@ namespace RhinoXDebugger {
         /// <param name="fileInfo">File info.</param>
         private void TiNet_OnReceiveFile(I_FileInfo fileInfo)
         {
-            // Only files named EyeBuffer are handled; all others are ignored.
-            if(fileInfo.fileName.Equals(kEyeBuffer))
+            // Only eye frames, named EyeBuffer and their frame number, are handled; all others are ignored.
+            if(fileInfo.fileName.StartsWith(kEyeBuffer))
             {
                 var eyeBufferFrame = EyeBufferFrame.GetFrame();
                 int frameIndex,width,height;

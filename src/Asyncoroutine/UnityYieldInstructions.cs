@@ -24,6 +24,26 @@ namespace RhinoXDebugger.Asyncoroutine
         }
     }
 
+    public struct WaitForNextFrame
+    {
+    }
+
+    public struct WaitEndOfFrame
+    {
+    }
+
+    public struct WaitForLateUpdate
+    {
+    }
+
+    public struct WaitFixedUpdate
+    {
+    }
+
+    public struct WaitForMainThread
+    {
+    }
+
     /// <summary>
     /// Lets a coroutine yield on a Task. Unity polls keepWaiting every frame until it returns
     /// false.

@@ -1,6 +1,5 @@
 using RhinoXDebugger.UnityNetworking;
 using UnityEngine;
-using RhinoXDebugger.UnityNetworking.RhinoXRigSync;
 
 namespace RhinoXDebugger.UnityNetworking
 {

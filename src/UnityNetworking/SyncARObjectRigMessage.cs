@@ -1,7 +1,5 @@
-using Lanvirix.RhinoX;
+using Ximmerse.RhinoX;
 using UnityEngine;
-using UnityEngine.UI;
-using ET;
 
 namespace RhinoXDebugger.UnityNetworking
 {

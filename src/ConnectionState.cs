@@ -1,0 +1,9 @@
+namespace RhinoXDebugger
+{
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected
+    }
+}
