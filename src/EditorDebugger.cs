@@ -324,9 +324,16 @@ namespace RhinoXDebugger {
                     }
                     var frame              = task.Result;
                     var donePrepareFrameIndex = Time.frameCount;
+                    // A disconnect while the frame was prepared leaves no node to send it to.
+                    if (TiNet.Instance.m_nodes.IsNullOrEmpty()) {
+                        EyeBufferFrame.ReturnFrame(frame);
+                        continue;
+                    }
 
                     // wait for send finish
-                    var task_submit_network = TiNet.Instance.SendBulkData(frame.FrameDataBuffer, 0, frame.serializationLength, TiNet.Instance.m_nodes[0], kEyeBuffer + eyeBufferSync.currentSyncFrame.ToString());
+                    // The node is kept: a disconnect during the send empties m_nodes before the log below.
+                    var destination = TiNet.Instance.m_nodes[0];
+                    var task_submit_network = TiNet.Instance.SendBulkData(frame.FrameDataBuffer, 0, frame.serializationLength, destination, kEyeBuffer + eyeBufferSync.currentSyncFrame.ToString());
                     while (!task_submit_network.IsCompleted) {
                         yield return null;
                     }
@@ -334,7 +341,7 @@ namespace RhinoXDebugger {
                                                                                                 donePrepareFrameIndex - startPrepareFrameIndex,
                                                                                                 frame.FrameDataBuffer.Length,
                                                                                                 frame.serializationLength,
-                                                                                                TiNet.Instance.m_nodes[0].address.ToString());
+                                                                                                destination.address.ToString());
                     // The frame goes back to the pool only after the send task completes, because
                     // the send reads from its buffer until then.
                     EyeBufferFrame.ReturnFrame(frame);

@@ -96,7 +96,7 @@ namespace RhinoXDebugger.Tests
             Assert.EndsWith(" 0,0,0", (string)headset.Call("LeftEye"));
 
             Connect(() => Editor.ConnectsTo("127.0.0.1"));
-            Sides.Until(() => (bool)headset.Call("Connected"));
+            Sides.Until(() => !((string)headset.Call("LeftEye")).EndsWith(" 0,0,0"));
         }
 
         [Fact]
