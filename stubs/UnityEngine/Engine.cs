@@ -119,10 +119,6 @@ namespace UnityEngine
     {
     }
 
-    public class SerializeField : Attribute
-    {
-    }
-
     public class YieldInstruction
     {
     }

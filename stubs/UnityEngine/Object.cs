@@ -128,11 +128,6 @@ namespace UnityEngine
         {
             return PlayerLoop.StartCoroutine(this, routine);
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            routine.done = true;
-        }
     }
 
     public class ScriptableObject : Object
