@@ -480,6 +480,7 @@ namespace RhinoXDebugger {
             // drops them too.
             foreach (var groundPlane in groundPlaneStateMap.Keys) {
                 if (!staticGroundPlaneList.Contains(groundPlane)) {
+                    var groundPlaneID = groundPlaneStateMap[groundPlane].groundPlaneID;
                     Task.Run(() => {
                         Task.Delay(10);
                         groundPlaneStateMap.Remove(groundPlane);
@@ -487,7 +488,7 @@ namespace RhinoXDebugger {
 
                     var message = TiNetUtility.GetMessage<SyncGroundPlaneMessage>();
                     message.isDeleted = true;
-                    message.TrackableId  = groundPlane.GetComponent<TrackableIdentity>().TrackableID;
+                    message.TrackableId  = groundPlaneID;
                     TiNetUtility.SendToAllReliable(message);
                     Debug.LogFormat("Sends delete ground plane: {0}", message.TrackableId);
                 }

@@ -140,11 +140,15 @@ namespace RhinoXDebugger.Tests
 
             var plane = UnityEngine.Object.FindObjectOfType<GroundPlane>();
             plane.transform.position = new Vector3(1, 0, 2);
-            new GameObject("Added", typeof(TrackableIdentity), typeof(GroundPlane)).GetComponent<TrackableIdentity>().TrackableID = 2;
+            var added = new GameObject("Added", typeof(TrackableIdentity), typeof(GroundPlane));
+            added.GetComponent<TrackableIdentity>().TrackableID = 2;
             Sides.Until(() => (string)headset.Call("GroundPlanes") == "1@(1.00, 0.00, 2.00) 2@(0.00, 0.00, 0.00)");
 
             plane.enabled = false;
             Sides.Until(() => (string)headset.Call("GroundPlanes") == "2@(0.00, 0.00, 0.00)");
+
+            UnityEngine.Object.Destroy(added);
+            Sides.Until(() => (string)headset.Call("GroundPlanes") == "");
         }
 
         class PoseCounter : TiNetMessageHandler

@@ -50,6 +50,8 @@ namespace RhinoXDebugger.Tests
             eye = TiNetUtility.GetMessage<SyncEyeBufferMessage>();
             Assert.Equal(-1, eye.frameIndex);
             Assert.Null(eye.leftEyeBuffer);
+            TiNetUtility.GetMessage<SyncControllerButtonEventMessage>().IsPressingDown = true;
+            Assert.False(TiNetUtility.GetMessage<SyncControllerButtonEventMessage>().IsPressingDown);
         }
 
         [Fact]

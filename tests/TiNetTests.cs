@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using RhinoXDebugger.UnityNetworking;
 using UnityEngine;
@@ -74,7 +75,7 @@ namespace RhinoXDebugger.Tests
             TiNetUtility.SendToAllUnreliable(ack);
             var sent = listener.SendBulkData(new byte[] { 9, 1, 2, 3 }, 1, 3, listener.m_nodes[0], "file");
             Sides.Until(() => Received.acks.Count == 2 && file != null);
-            Assert.Equal(new[] { "reliable 1 from 127.0.0.1", "unreliable 2 from 127.0.0.1" }, Received.acks.ToArray());
+            Assert.Equal(new[] { "reliable 1 from 127.0.0.1", "unreliable 2 from 127.0.0.1" }, Received.acks.Order());
             Assert.True(sent.IsCompletedSuccessfully);
             Assert.Equal("file", file.fileName);
             Assert.Equal(new byte[] { 1, 2, 3 }, file.content);

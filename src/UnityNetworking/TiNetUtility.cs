@@ -9,22 +9,19 @@ using UnityEngine;
 
 namespace RhinoXDebugger.UnityNetworking
 {
-    // Message pool, sending to every connected node, and the message/callback tables. Main thread only.
+    // Messages, sending to every connected node, and the message/callback tables. Main thread only.
     public static class TiNetUtility
     {
-        static Dictionary<Type, TiNetMessage> pool = new Dictionary<Type, TiNetMessage>();
         static Dictionary<short, Type> typesByCode;
         static Dictionary<Type, short> codesByType;
         static Dictionary<short, List<Action<TiNetMessage, IPEndPoint>>> callbacks;
 
-        // The one reused instance of T, reset. Fill it and send it before asking for another T.
+        // A new T, reset, carrying nothing from an earlier message.
         public static T GetMessage<T>() where T : TiNetMessage, new()
         {
-            TiNetMessage message;
-            if (!pool.TryGetValue(typeof(T), out message))
-                pool.Add(typeof(T), message = new T());
+            var message = new T();
             message.Reset();
-            return (T)message;
+            return message;
         }
 
         public static void SendToAllReliable(TiNetMessage message)
