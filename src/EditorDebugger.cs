@@ -262,6 +262,7 @@ namespace RhinoXDebugger {
         }
         void OnDestroy() {
             TiNet.OnNodeDiscovered -= TiNet_OnNodeDiscovered;
+            TiNet.OnNodeConnected -= TiNet_OnNodeConnected;
         }
 
         private void TiNet_OnNodeDiscovered(IPEndPoint ip, string tag, int nodeID) {
@@ -478,13 +479,10 @@ namespace RhinoXDebugger {
             }
             // Planes that left the static list are reported with isDeleted set so the headset
             // drops them too.
-            foreach (var groundPlane in groundPlaneStateMap.Keys) {
+            foreach (var groundPlane in groundPlaneStateMap.Keys.ToList()) {
                 if (!staticGroundPlaneList.Contains(groundPlane)) {
                     var groundPlaneID = groundPlaneStateMap[groundPlane].groundPlaneID;
-                    Task.Run(() => {
-                        Task.Delay(10);
-                        groundPlaneStateMap.Remove(groundPlane);
-                    });
+                    groundPlaneStateMap.Remove(groundPlane);
 
                     var message = TiNetUtility.GetMessage<SyncGroundPlaneMessage>();
                     message.isDeleted = true;

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading.Tasks;
 using RhinoXDebugger.UnityNetworking;
 using UnityEngine;
@@ -145,6 +147,10 @@ namespace RhinoXDebugger.Tests
             Sides.Until(() => (string)headset.Call("GroundPlanes") == "1@(1.00, 0.00, 2.00) 2@(0.00, 0.00, 0.00)");
 
             plane.enabled = false;
+            PlayerLoop.Step();
+            // The frame that sends the delete drops the plane's state on the main thread.
+            var states = (IDictionary)typeof(EditorDebugger).GetField("groundPlaneStateMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Editor);
+            Assert.False(states.Contains(plane));
             Sides.Until(() => (string)headset.Call("GroundPlanes") == "2@(0.00, 0.00, 0.00)");
 
             UnityEngine.Object.Destroy(added);
