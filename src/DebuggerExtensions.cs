@@ -9,7 +9,7 @@ namespace RhinoXDebugger
         /// <summary>
         /// Parents the transform and puts it at the parent's origin, unrotated.
         /// </summary>
-        public static void SetParenAtIdentityPosition(this Transform transform, Transform parent)
+        public static void SetParentAtIdentityPosition(this Transform transform, Transform parent)
         {
             transform.SetParent(parent, false);
             transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);

@@ -101,7 +101,7 @@ namespace RhinoXDebugger {
             }
 
             var eyeMount = new GameObject("Eye Mount");
-            eyeMount.transform.SetParenAtIdentityPosition(ARCamera.Instance.transform);
+            eyeMount.transform.SetParentAtIdentityPosition(ARCamera.Instance.transform);
 
             
             var setting1 = DebuggerGlobalSetting.globalSetting;
@@ -112,8 +112,8 @@ namespace RhinoXDebugger {
             Camera leftEye  = new GameObject("Left Eye", typeof(Camera)).GetComponent<Camera>();
             Camera rightEye = new GameObject("Right Eye", typeof(Camera)).GetComponent<Camera>();
 
-            leftEye.transform.SetParenAtIdentityPosition(eyeMount.transform);
-            rightEye.transform.SetParenAtIdentityPosition(eyeMount.transform);
+            leftEye.transform.SetParentAtIdentityPosition(eyeMount.transform);
+            rightEye.transform.SetParentAtIdentityPosition(eyeMount.transform);
 
             // Each eye is offset by the full defaultIPD value on each side, so the two cameras are
             // 2 × defaultIPD apart.

@@ -355,7 +355,7 @@ namespace RhinoXDebugger {
             var planeMat = new Material(Shader.Find("Unlit/Texture"));
             planeMat.mainTexture = Texture2D.blackTexture;
             plane.GetComponent<MeshRenderer>().material = planeMat;
-            plane.transform.SetParenAtIdentityPosition(eyeCamera.transform);
+            plane.transform.SetParentAtIdentityPosition(eyeCamera.transform);
         }
 
         void ClearEyeBufferTexture()
