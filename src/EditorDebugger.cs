@@ -412,10 +412,10 @@ namespace RhinoXDebugger {
             instance.arCamera.transform.SetLocalPositionAndRotation(rigMessage.ARCameraLocalPose.position, rigMessage.ARCameraLocalPose.rotation);
             var leftController = RXController.GetController(ControllerIndex.LeftController);
             if (leftController)
-                leftController.transform.SetPositionAndRotation(rigMessage.LeftControlelrWorldPose.position, rigMessage.LeftControlelrWorldPose.rotation);
+                leftController.transform.SetPositionAndRotation(rigMessage.LeftControllerWorldPose.position, rigMessage.LeftControllerWorldPose.rotation);
             var rightController = RXController.GetController(ControllerIndex.RightController);
             if (rightController)
-                rightController.transform.SetPositionAndRotation(rigMessage.RightControlelrWorldPose.position, rigMessage.RightControlelrWorldPose.rotation);
+                rightController.transform.SetPositionAndRotation(rigMessage.RightControllerWorldPose.position, rigMessage.RightControllerWorldPose.rotation);
 
         }
 

@@ -174,11 +174,11 @@ namespace RhinoXDebugger {
                     syncARStateMsg.ARCameraLocalPose.position = arCamT.localPosition;
                     syncARStateMsg.ARCameraLocalPose.rotation = arCamT.localRotation;
 
-                    syncARStateMsg.LeftControlelrWorldPose.position = LeftController.transform.position;
-                    syncARStateMsg.LeftControlelrWorldPose.rotation = LeftController.transform.rotation;
+                    syncARStateMsg.LeftControllerWorldPose.position = LeftController.transform.position;
+                    syncARStateMsg.LeftControllerWorldPose.rotation = LeftController.transform.rotation;
 
-                    syncARStateMsg.RightControlelrWorldPose.position = RightController.transform.position;
-                    syncARStateMsg.RightControlelrWorldPose.rotation = RightController.transform.rotation;
+                    syncARStateMsg.RightControllerWorldPose.position = RightController.transform.position;
+                    syncARStateMsg.RightControllerWorldPose.rotation = RightController.transform.rotation;
 
                     TiNetUtility.SendToAllUnreliable(syncARStateMsg);
                     lastSyncTime = Time.time;

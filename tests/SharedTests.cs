@@ -34,7 +34,7 @@ namespace RhinoXDebugger.Tests
         {
             var pose = new Pose(new Vector3(1, 2, 3), Quaternion.Euler(10, 20, 30));
             Assert.Equal(uint.MaxValue - 1, RoundTrip(new SyncARCameraRigMessage { frameIndex = uint.MaxValue - 1, ARCameraRigWorldPose = pose }).frameIndex);
-            RoundTrip(new SyncARObjectRigMessage { frameIndex = 3, ARCameraLocalPose = pose, LeftControlelrWorldPose = new Pose(Vector3.up, Quaternion.identity), RightControlelrWorldPose = pose });
+            RoundTrip(new SyncARObjectRigMessage { frameIndex = 3, ARCameraLocalPose = pose, LeftControllerWorldPose = new Pose(Vector3.up, Quaternion.identity), RightControllerWorldPose = pose });
             RoundTrip(new SyncControllerButtonEventMessage { ControllerIndex = 1, ButtonCode = 262144, IsReleaseUp = true, IsDoubleTap = true });
             RoundTrip(new SyncEyeBufferMessage { frameIndex = 9, width = 640, height = 720, leftEyeBuffer = new byte[] { 1, 2 }, rightEyeBuffer = new byte[0] });
             RoundTrip(new SyncGroundPlaneMessage { TrackableId = 7, WorldPose = pose, isDeleted = true });

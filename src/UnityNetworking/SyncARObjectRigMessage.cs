@@ -8,8 +8,8 @@ namespace RhinoXDebugger.UnityNetworking
     {
         public uint frameIndex;
         public Pose ARCameraLocalPose;
-        public Pose LeftControlelrWorldPose;
-        public Pose RightControlelrWorldPose;
+        public Pose LeftControllerWorldPose;
+        public Pose RightControllerWorldPose;
 
         public override void OnSerialize()
         {
@@ -18,10 +18,10 @@ namespace RhinoXDebugger.UnityNetworking
             this.WriteInt((int)frameIndex);
             this.WriteVector3(ARCameraLocalPose.position);
             this.WriteQuaternion(ARCameraLocalPose.rotation);
-            this.WriteVector3(LeftControlelrWorldPose.position);
-            this.WriteQuaternion(LeftControlelrWorldPose.rotation);
-            this.WriteVector3(RightControlelrWorldPose.position);
-            this.WriteQuaternion(RightControlelrWorldPose.rotation);
+            this.WriteVector3(LeftControllerWorldPose.position);
+            this.WriteQuaternion(LeftControllerWorldPose.rotation);
+            this.WriteVector3(RightControllerWorldPose.position);
+            this.WriteQuaternion(RightControllerWorldPose.rotation);
         }
 
         public override void OnDeserialize()
@@ -29,10 +29,10 @@ namespace RhinoXDebugger.UnityNetworking
             frameIndex = (uint)this.ReadInt();
             ARCameraLocalPose.position = ReadVector3();
             ARCameraLocalPose.rotation = ReadQuaternion();
-            LeftControlelrWorldPose.position = ReadVector3();
-            LeftControlelrWorldPose.rotation = ReadQuaternion();
-            RightControlelrWorldPose.position = ReadVector3();
-            RightControlelrWorldPose.rotation = ReadQuaternion();
+            LeftControllerWorldPose.position = ReadVector3();
+            LeftControllerWorldPose.rotation = ReadQuaternion();
+            RightControllerWorldPose.position = ReadVector3();
+            RightControllerWorldPose.rotation = ReadQuaternion();
         }
     }
 }
