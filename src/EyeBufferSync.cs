@@ -25,10 +25,10 @@ namespace RhinoXDebugger
         Camera editorLeftEye;
         Camera editorRightEye;
 
-        Texture2D texuretBufferLeft;
+        Texture2D textureBufferLeft;
         Texture2D textureBufferRight;
 
-        Texture2D texuretBufferLeft_Downsample;
+        Texture2D textureBufferLeft_Downsample;
         Texture2D textureBufferRight_Downsample;
 
         DebuggerGlobalSetting globalSetting;
@@ -61,10 +61,9 @@ namespace RhinoXDebugger
             this.globalSetting = DebuggerGlobalSetting.globalSetting;
             editorLeftEye = EditorDebugger.instance.leftEye;
             editorRightEye = EditorDebugger.instance.rightEye;
-            var globalSetting = DebuggerGlobalSetting.globalSetting;
             // The capture textures use RGB24 at the render texture size, which ReadPixels copies
             // into directly.
-            texuretBufferLeft = new Texture2D(globalSetting.eyeRenderTextureSize.x, globalSetting.eyeRenderTextureSize.y, TextureFormat.RGB24, false);
+            textureBufferLeft = new Texture2D(globalSetting.eyeRenderTextureSize.x, globalSetting.eyeRenderTextureSize.y, TextureFormat.RGB24, false);
             textureBufferRight = new Texture2D(globalSetting.eyeRenderTextureSize.x, globalSetting.eyeRenderTextureSize.y, TextureFormat.RGB24, false);
 
             // For example, a 1280x720 target at rate 0.5 gives 640x360.
@@ -75,10 +74,10 @@ namespace RhinoXDebugger
             scaleLeft.newColors = new Color[downsampleWidth  * downsampleHeight];
             scaleRight.newColors = new Color[downsampleWidth  * downsampleHeight];
 
-            texuretBufferLeft_Downsample = new Texture2D(downsampleWidth, downsampleHeight, TextureFormat.RGB24, false);
+            textureBufferLeft_Downsample = new Texture2D(downsampleWidth, downsampleHeight, TextureFormat.RGB24, false);
             textureBufferRight_Downsample = new Texture2D(downsampleWidth, downsampleHeight, TextureFormat.RGB24, false);
 
-            scaleLeft.destTexture = texuretBufferLeft_Downsample;
+            scaleLeft.destTexture = textureBufferLeft_Downsample;
             scaleRight.destTexture = textureBufferRight_Downsample;
 
             compressionProperties = new TurboJPEGLib.CompressionProperties();
@@ -99,7 +98,7 @@ namespace RhinoXDebugger
                 currentSyncFrame = Time.frameCount - 1;
                 lastSyncEyeBufferTime = Time.time;
 
-                CaptureEye(editorLeftEye, texuretBufferLeft);
+                CaptureEye(editorLeftEye, textureBufferLeft);
                 CaptureEye(editorRightEye, textureBufferRight);
                 Texture2D lTexture, rTexture;
 
@@ -107,19 +106,19 @@ namespace RhinoXDebugger
                 // encoded.
                 if(!Mathf.Approximately(1f, globalSetting.eyeTextureBufferDownSampleRate))
                 {
-                    var l = scaleLeft.PointAsync(texuretBufferLeft, downsampleWidth, downsampleHeight);
+                    var l = scaleLeft.PointAsync(textureBufferLeft, downsampleWidth, downsampleHeight);
                     var r = scaleRight.PointAsync(textureBufferRight, downsampleWidth, downsampleHeight);
                     // Yields frame by frame instead of blocking until both scale jobs are done.
                     while(!l.IsCompleted || !r.IsCompleted)
                     {
                         await new WaitForNextFrame();
                     }
-                    lTexture = texuretBufferLeft_Downsample;
+                    lTexture = textureBufferLeft_Downsample;
                     rTexture = textureBufferRight_Downsample;
                 }
                 else
                 {
-                    lTexture = texuretBufferLeft;
+                    lTexture = textureBufferLeft;
                     rTexture = textureBufferRight;
                 }
 
@@ -158,12 +157,12 @@ namespace RhinoXDebugger
         {
             // Saves the active render texture and restores it afterwards, because ReadPixels reads
             // from whatever is active.
-            var atv = RenderTexture.active;
+            var previousActive = RenderTexture.active;
             RenderTexture.active = _camera.targetTexture;
             _texture.ReadPixels(
                 new Rect(0, 0, _texture.width, _texture.height),
                 0, 0);
-            RenderTexture.active = atv;
+            RenderTexture.active = previousActive;
         }
 
 
