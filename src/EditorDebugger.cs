@@ -69,17 +69,17 @@ namespace RhinoXDebugger {
         void Start() {
 
             if (!Application.isEditor) return;
+            var setting = DebuggerGlobalSetting.globalSetting;
             if (TiNet.Instance == null) {
                 
 
-                var networkGo = new GameObject("Network Manager").AddComponent<TiNet>();
-                var setting   = DebuggerGlobalSetting.globalSetting;
-                networkGo.PortBroadcast         = setting.DiscoveryBroadcastPort;
-                networkGo.PortUnreliable        = setting.UnreliablePort;
-                networkGo.PortReliable          = setting.ReliablePort;
+                var networkManager = new GameObject("Network Manager").AddComponent<TiNet>();
+                networkManager.PortBroadcast         = setting.DiscoveryBroadcastPort;
+                networkManager.PortUnreliable        = setting.UnreliablePort;
+                networkManager.PortReliable          = setting.ReliablePort;
                 // The network stays attached when the app pauses so streaming is not cut when the
                 // editor loses focus.
-                networkGo.DetachNetworkOnAppPaused = false;
+                networkManager.DetachNetworkOnAppPaused = false;
                     TiNet.OnNodeDiscovered += TiNet_OnNodeDiscovered;
                     TiNet.OnNodeConnected += TiNet_OnNodeConnected;
                     // Converts frames per second into seconds between sends, e.g. 10 FPS gives 0.1
@@ -87,27 +87,26 @@ namespace RhinoXDebugger {
                     syncFrameInterval = 1.0f / setting.SyncCameraTextureFPS;
                 Debug.LogFormat("Sync eye texture interval = {0}", syncFrameInterval);
 
-                networkGo.gameObject.hideFlags    = HideFlags.HideAndDontSave;
+                networkManager.gameObject.hideFlags    = HideFlags.HideAndDontSave;
                 // The host does not join or broadcast on its own; it only listens for discovery
                 // and connects when ConnectsTo is called.
-                networkGo.AutoJointNetwork        = false;
-                networkGo.AutoStart               = true;
-                networkGo.BroadcastDiscovery      = false;
-                networkGo.CustomTag               = "EditorDebuggerHost";
+                networkManager.AutoJointNetwork        = false;
+                networkManager.AutoStart               = true;
+                networkManager.BroadcastDiscovery      = false;
+                networkManager.CustomTag               = "EditorDebuggerHost";
                 // Only peers presenting this filter word are accepted, which keeps unrelated TiNet
                 // apps on the network out.
-                networkGo.FilterMode              = TiNet.ConnectionFilterMode.UseFilterWord;
-                networkGo.FilterWord              = "RhinoX Debugger";
+                networkManager.FilterMode              = TiNet.ConnectionFilterMode.UseFilterWord;
+                networkManager.FilterWord              = "RhinoX Debugger";
             }
 
             var eyeMount = new GameObject("Eye Mount");
             eyeMount.transform.SetParentAtIdentityPosition(ARCamera.Instance.transform);
 
             
-            var setting1 = DebuggerGlobalSetting.globalSetting;
                     // The eye mount is offset from the AR camera by the default VIO shift so the
                     // eyes sit where the headset tracker places them.
-                    eyeMount.transform.localPosition = setting1.defaultVIOShift;
+                    eyeMount.transform.localPosition = setting.defaultVIOShift;
             
             Camera leftEye  = new GameObject("Left Eye", typeof(Camera)).GetComponent<Camera>();
             Camera rightEye = new GameObject("Right Eye", typeof(Camera)).GetComponent<Camera>();
@@ -117,8 +116,8 @@ namespace RhinoXDebugger {
 
             // Each eye is offset by the full defaultIPD value on each side, so the two cameras are
             // 2 × defaultIPD apart.
-            leftEye.transform.localPosition =  new Vector3(-setting1.defaultIPD, 0, 0);
-            rightEye.transform.localPosition = new Vector3(setting1.defaultIPD, 0, 0);
+            leftEye.transform.localPosition =  new Vector3(-setting.defaultIPD, 0, 0);
+            rightEye.transform.localPosition = new Vector3(setting.defaultIPD, 0, 0);
 
             leftEye.backgroundColor = rightEye.backgroundColor = Color.black;
             leftEye.clearFlags      = rightEye.clearFlags      = CameraClearFlags.SolidColor;
@@ -126,16 +125,16 @@ namespace RhinoXDebugger {
             // Eye cameras render at depth -2, before the main AR camera at depth 0.
             leftEye.depth = rightEye.depth = -2f;
             
-            var frustum                = setting1.viewFrustum;
+            var frustum                = setting.viewFrustum;
             // One off-axis projection built from the configured frustum is shared by both eyes and
             // the main camera, so the editor view matches what the headset shows.
             var projectMat             = Perspective(frustum.left, frustum.right, frustum.bottom, frustum.top, frustum.zNear, frustum.zFar);
             leftEye.projectionMatrix   = projectMat;
             rightEye.projectionMatrix  = projectMat;
-            var leftRenderTexture      = new RenderTexture(setting1.eyeRenderTextureSize.x, setting1.eyeRenderTextureSize.y, 24);
+            var leftRenderTexture      = new RenderTexture(setting.eyeRenderTextureSize.x, setting.eyeRenderTextureSize.y, 24);
             leftRenderTexture.Create();
             leftEye.targetTexture      = leftRenderTexture;
-            var rightRenderTexture     = new RenderTexture(setting1.eyeRenderTextureSize.x, setting1.eyeRenderTextureSize.y, 24);
+            var rightRenderTexture     = new RenderTexture(setting.eyeRenderTextureSize.x, setting.eyeRenderTextureSize.y, 24);
             rightRenderTexture.Create();
             rightEye.targetTexture     = rightRenderTexture;
             // Forces rendering into the texture even when the camera would otherwise render
