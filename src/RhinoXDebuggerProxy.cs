@@ -308,19 +308,17 @@ namespace RhinoXDebugger {
             else
             {
                 // Update Ground Plane
-                var isNewPlane = false;
+                var isKnownPlane = false;
                 for (int i = instance.staticGroundPlaneList.Count - 1; i >= 0; i--)
                 {
                     var gp = instance.staticGroundPlaneList[i];
                     if (gp.GetComponent<TrackableIdentity>().TrackableID == groundplaneMsg.TrackableId)
                     {
                         gp.transform.SetPositionAndRotation(groundplaneMsg.WorldPose.position, groundplaneMsg.WorldPose.rotation);
-                        // Despite its name, this flag is set when an existing plane matched; a new
-                        // plane is created only when nothing matched.
-                        isNewPlane = true;
+                        isKnownPlane = true;
                     }
                 }
-                if (!isNewPlane)
+                if (!isKnownPlane)
                 {
                     var gp = new GameObject("GroundPlane", typeof(TrackableIdentity), typeof(GroundPlane)).GetComponent<GroundPlane>();
                     gp.transform.SetPositionAndRotation(groundplaneMsg.WorldPose.position, groundplaneMsg.WorldPose.rotation);
