@@ -364,7 +364,7 @@ namespace RhinoXDebugger {
                     if (queue.Count > 0) {
                         var frame = queue.Dequeue();
                         if (connectionState == ConnectionState.Connected) {
-                            var frameData = frame.FrameDataBuffer.ToArray(0, (int)(frame.serializationLength));
+                            var frameData = frame.FrameDataBuffer.ToArray(0, frame.serializationLength);
                             await TiNet.Instance.SendBulkData(frameData, 0, frameData.Length, TiNet.Instance.m_nodes[0], kEyeBuffer);
                         }
                         EyeBufferFrame.ReturnFrame(frame);
@@ -702,7 +702,7 @@ namespace RhinoXDebugger {
             var msg = message as SyncControllerButtonEventMessage;
             // The controller index from the message indexes the four editor controllers directly,
             // so it must be 0 to 3.
-            var controllerState = instance.Controllers[(int)msg.ControllerIndex];
+            var controllerState = instance.Controllers[msg.ControllerIndex];
             EditorDebuggerButtonState state;
             if(!controllerState.ButtonStateMap.TryGetValue(msg.ButtonCode, out state)) {
                 state = new EditorDebuggerButtonState();
