@@ -402,7 +402,7 @@ namespace RhinoXDebugger {
         #endregion
 
         #region Message
-        [TiNetMessageCallback(81)]
+        [TiNetMessageCallback(kMessageCode.SyncARRigObjectsPose)]
         public static void OnSyncARObjectRigMessage(TiNetMessage message, IPEndPoint endPoint) {
 
             var rigMessage = message as SyncARObjectRigMessage;
@@ -418,7 +418,7 @@ namespace RhinoXDebugger {
 
         }
 
-        [TiNetMessageCallback(82)]
+        [TiNetMessageCallback(kMessageCode.SyncARCameraRigPose)]
         public static void OnSyncARCameraRigWorldPose(TiNetMessage message, IPEndPoint endPoint) {
             var rigMessage = message as SyncARCameraRigMessage;
             // Message 82 moves the parent of the AR camera, so the camera must have a parent
@@ -697,7 +697,7 @@ namespace RhinoXDebugger {
         /// Message 84 sets one-frame button flags from remote events; several flags can arrive
         /// together in one message.
         /// </summary>
-        [TiNetMessageCallback(84)]
+        [TiNetMessageCallback(kMessageCode.SyncButtonEvent)]
         public static void OnSyncControllerButtonEventMessage(TiNetMessage message, IPEndPoint endPoint) {
             var msg = message as SyncControllerButtonEventMessage;
             // The controller index from the message indexes the four editor controllers directly,

@@ -289,7 +289,7 @@ namespace RhinoXDebugger {
         /// </summary>
         /// <param name="message">Message.</param>
         /// <param name="endPoint">End point.</param>
-        [TiNetMessageCallback(83)]
+        [TiNetMessageCallback(kMessageCode.SyncGroundPlaneProperties)]
         public static void OnGroundPlaneSyncMessage(TiNetMessage message, System.Net.IPEndPoint endPoint)
         {
             var groundplaneMsg = message as SyncGroundPlaneMessage;

@@ -161,10 +161,10 @@ namespace RhinoXDebugger.Tests
         {
             public static int objects, rigs;
 
-            [TiNetMessageCallback(81)]
+            [TiNetMessageCallback(kMessageCode.SyncARRigObjectsPose)]
             static void OnObjects(TiNetMessage message, IPEndPoint endPoint) => objects++;
 
-            [TiNetMessageCallback(82)]
+            [TiNetMessageCallback(kMessageCode.SyncARCameraRigPose)]
             static void OnRig(TiNetMessage message, IPEndPoint endPoint) => rigs++;
         }
 

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace RhinoXDebugger.UnityNetworking
 {
-    [Message(82)]
+    [Message(kMessageCode.SyncARCameraRigPose)]
     public class SyncARCameraRigMessage : TiNetMessage
     {
         public uint frameIndex;

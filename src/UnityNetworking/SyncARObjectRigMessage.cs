@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace RhinoXDebugger.UnityNetworking
 {
-    [Message(81)]
+    [Message(kMessageCode.SyncARRigObjectsPose)]
     public class SyncARObjectRigMessage : TiNetMessage
     {
         public uint frameIndex;

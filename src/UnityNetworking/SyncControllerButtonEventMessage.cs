@@ -2,7 +2,7 @@ using Ximmerse.RhinoX;
 using UnityEngine;
 namespace RhinoXDebugger.UnityNetworking
 {
-    [Message(84)]
+    [Message(kMessageCode.SyncButtonEvent)]
     public class SyncControllerButtonEventMessage : TiNetMessage
     {
         public byte ControllerIndex;

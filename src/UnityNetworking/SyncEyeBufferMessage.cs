@@ -8,7 +8,7 @@ namespace RhinoXDebugger.UnityNetworking
     /// <summary>
     /// Sync eye sequence image.
     /// </summary>
-    [Message(80)]
+    [Message(kMessageCode.SyncEyeBufferMessage)]
     public class SyncEyeBufferMessage : TiNetMessage
     {
         public byte[] leftEyeBuffer;

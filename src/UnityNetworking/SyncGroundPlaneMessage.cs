@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace RhinoXDebugger.UnityNetworking
 {
-    [Message(83)]
+    [Message(kMessageCode.SyncGroundPlaneProperties)]
     public class SyncGroundPlaneMessage : TiNetMessage
     {
         public int TrackableId;

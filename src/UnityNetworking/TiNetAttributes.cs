@@ -12,6 +12,10 @@ namespace RhinoXDebugger.UnityNetworking
         {
             this.code = code;
         }
+
+        public MessageAttribute(kMessageCode code) : this((short)code)
+        {
+        }
     }
 
     // Marks a static method `void X(TiNetMessage message, IPEndPoint endPoint)` of a
@@ -24,6 +28,10 @@ namespace RhinoXDebugger.UnityNetworking
         public TiNetMessageCallbackAttribute(short code)
         {
             this.code = code;
+        }
+
+        public TiNetMessageCallbackAttribute(kMessageCode code) : this((short)code)
+        {
         }
     }
 
