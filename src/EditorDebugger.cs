@@ -510,7 +510,7 @@ namespace RhinoXDebugger {
         private class EditorController {
             public int Index;
             public Dictionary<int, EditorDebuggerButtonState> ButtonStateMap = new Dictionary<int, EditorDebuggerButtonState>();
-            public EditorDebuggerTouchPadStateMap touchpadStateMap = new EditorDebuggerTouchPadStateMap();
+            public EditorDebuggerTouchPadState touchpadState = new EditorDebuggerTouchPadState();
             /// <summary>
             /// Each controller gets a fresh state entry for every default button code.
             /// </summary>
@@ -647,7 +647,7 @@ namespace RhinoXDebugger {
             }
         }
 
-        private class EditorDebuggerTouchPadStateMap : I_TouchPadState {
+        private class EditorDebuggerTouchPadState : I_TouchPadState {
             public bool IsPressing { get; set; }
             public Vector2 TouchPadPointer { get; set; }
         }
@@ -690,7 +690,7 @@ namespace RhinoXDebugger {
         }
 
         I_TouchPadState I_ExternalControllerSystemDataSource.GetTouchpadState(int ControllerIndex) {
-            return Controllers[ControllerIndex].touchpadStateMap;
+            return Controllers[ControllerIndex].touchpadState;
         }
 
         /// <summary>
