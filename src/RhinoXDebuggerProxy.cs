@@ -118,8 +118,6 @@ namespace RhinoXDebugger {
                 networkManager.PortReliable = setting.ReliablePort;
                 networkManager.BroadcastAddress = setting.DiscoveryBroadcastAddress;
 
-                networkManager.DetachNetworkOnAppPaused = false;
-
                 //~ hide network manager object in window hierachy
                 networkManager.gameObject.hideFlags = HideFlags.HideAndDontSave;
                 networkManager.AutoJointNetwork = false;
